@@ -1,0 +1,29 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows.Threading;
+using MellaRix.Commands;
+using MellaRix.Core.Config;
+using MellaRix.Core.Ipc;
+using MellaRix.Core.Logging;
+using MellaRix.Core.Native;
+using MellaRix.Core.Security;
+using MellaRix.Core.Settings;
+using MellaRix.Core.Voice.Audio;
+using MellaRix.Interop;
+using MellaRix.Settings;
+using MellaRix.Settings.Services.Account;
+using MellaRix.Settings.ViewModels.Account;
+using MellaRix.Settings.ViewModels.Base;
+using MellaRix.Settings.ViewModels.CommonPhrases;
+using MellaRix.Settings.ViewModels.Ipc;
+using MellaRix.Settings.ViewModels.Shell;
+using MellaRix.Settings.ViewModels.Shortcut;
+using MellaRix.Settings.ViewModels.SuperTransfer;
+using MellaRix.Settings.ViewModels.Voice;
+
+namespace MellaRix.Settings.ViewModels.Onboarding
+{
+    /// <summary>
+    /// The onboarding pages: shortcut setup, then voice tryout.
+    /// </summary>
+    public enum OnboardingPage { ShortcutSetup, VoiceTryout }
+}
