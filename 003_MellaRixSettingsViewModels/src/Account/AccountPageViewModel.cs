@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using MellaRix.Core.Logging;
-using MellaRix.Settings.Services.Account;
 using MellaRix.Settings.ViewModels.Base;
 
 namespace MellaRix.Settings.ViewModels.Account

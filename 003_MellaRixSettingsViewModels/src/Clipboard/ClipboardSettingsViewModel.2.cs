@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using MellaRix.Core.Config;
 using MellaRix.Settings.ViewModels.Base;
 using MellaRix.Settings.ViewModels.CommonPhrases;
 using MellaRix.Settings.ViewModels.Ipc;

@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using MellaRix.Core.Config;
-using MellaRix.Core.Logging;
-using MellaRix.Core.Settings;
-using MellaRix.Settings.Services.Account;
 using MellaRix.Settings.ViewModels.Account;
 using MellaRix.Settings.ViewModels.Base;
 using MellaRix.Settings.ViewModels.Ipc;

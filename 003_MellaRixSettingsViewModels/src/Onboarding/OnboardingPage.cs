@@ -1,16 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Threading;
-using MellaRix.Commands;
-using MellaRix.Core.Config;
-using MellaRix.Core.Ipc;
-using MellaRix.Core.Logging;
-using MellaRix.Core.Native;
-using MellaRix.Core.Security;
-using MellaRix.Core.Settings;
-using MellaRix.Core.Voice.Audio;
-using MellaRix.Interop;
 using MellaRix.Settings;
-using MellaRix.Settings.Services.Account;
 using MellaRix.Settings.ViewModels.Account;
 using MellaRix.Settings.ViewModels.Base;
 using MellaRix.Settings.ViewModels.CommonPhrases;

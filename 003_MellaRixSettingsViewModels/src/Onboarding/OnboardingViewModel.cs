@@ -442,7 +442,7 @@ namespace MellaRix.Settings.ViewModels.Onboarding
                 return rule;
             }
 
-            uint flags = combo.ToBindingModifierFlags();
+            int flags = combo.ToBindingModifierFlags();
             int keyCode = combo.ToBindingKeyCode();
             // Rule checks come first; conflict detection runs only on a combo that already
             // satisfies the local rules.
@@ -519,7 +519,7 @@ namespace MellaRix.Settings.ViewModels.Onboarding
         {
             try
             {
-                SettingsSnapshot snapshot = client.GetSnapshot();
+                IDictionary<string, object> snapshot = client.GetSnapshot();
                 return EnabledImeShortcuts.CollectFromSnapshot(snapshot);
             }
             catch (Exception ex)

@@ -1,7 +1,4 @@
 using System.Windows.Threading;
-using MellaRix.Core.Config;
-using MellaRix.Core.Logging;
-using MellaRix.Core.Native;
 using MellaRix.Settings.ViewModels.Base;
 using MellaRix.Settings.ViewModels.Ipc;
 using MellaRix.Settings.ViewModels.Track;

@@ -676,6 +676,22 @@ namespace MellaRix.Settings.ViewModels.Shortcut
             combos.AddRange(next);
         }
 
+        /// <summary>
+        /// Same key and generic modifiers; a modifier given without a side matches either side,
+        /// and two sided ones must share a side (generic Alt matches LAlt, LAlt does not match RAlt).
+        /// </summary>
+        public static bool SamePhysicalShortcut(int modsA, int vkA, int modsB, int vkB)
+        {
+            if (vkA != vkB || ToWin32Modifiers(modsA) != ToWin32Modifiers(modsB)) return false;
+            for (int sides = EXT_LCONTROL | EXT_RCONTROL; sides <= (EXT_LWIN | EXT_RWIN); sides <<= 2)
+            {
+                int a = modsA & sides;
+                int b = modsB & sides;
+                if (a != 0 && b != 0 && (a & b) == 0) return false;
+            }
+            return true;
+        }
+
         public static bool ConflictsWithOtherCyraroShortcut(IEnumerable<Tuple<int, int>> otherShortcuts, int newMods, int newVk)
         {
             if (otherShortcuts == null) return false;

@@ -1,10 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using MellaRix.Core.Logging;
-using MellaRix.Core.Native;
-using MellaRix.Core.Settings;
-using MellaRix.Diagnostics;
 using MellaRix.Settings.ViewModels.Base;
 
 namespace MellaRix.Settings.ViewModels.SuperTransfer

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using MellaRix.Core.Config;
-using MellaRix.Core.Logging;
-using MellaRix.Core.Settings;
 using MellaRix.Settings.ViewModels.Ipc;
 using MellaRix.Settings.ViewModels.Voice;
 using System.Diagnostics.CodeAnalysis;

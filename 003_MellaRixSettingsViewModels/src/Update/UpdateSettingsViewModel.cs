@@ -337,7 +337,7 @@ namespace MellaRix.Settings.ViewModels.Update
                         return "检查中...";
 
                     default:
-                        // Covers Unknown and any other phase; an unread changelog here means an
+                        // Covers Latest and any other phase; an unread changelog here means an
                         // update was just applied.
                         return HasChangeLog ? "已升级至最新版本" : "当前已是最新版本";
                 }
@@ -352,7 +352,7 @@ namespace MellaRix.Settings.ViewModels.Update
         /// </summary>
         public bool PrimaryActionEnabled =>
             !IsVersionCheckTimeout && (
-            (status.InstallMode != UpdateInstallMode.Unavailable &&
+            (status.InstallMode != UpdateInstallMode.Unknown &&
                 (status.Phase == UpdateUiPhase.Available ||
                  (status.Phase == UpdateUiPhase.ReadyToInstall && (!IsReadyToInstallWaiting || status.FallbackManualInstallAllowed)) ||
                  (status.Phase == UpdateUiPhase.Installing && status.FallbackManualInstallAllowed) ||
@@ -367,7 +367,7 @@ namespace MellaRix.Settings.ViewModels.Update
             !IsVersionCheckTimeout &&
             ((status.Phase == UpdateUiPhase.Installed && HasChangeLog) ||
              status.Phase == UpdateUiPhase.Failed ||
-             (status.Phase != UpdateUiPhase.Unknown &&
+             (status.Phase != UpdateUiPhase.Latest &&
               status.Phase != UpdateUiPhase.Checking &&
               (HasChangeLog || HasNewerCandidate)));
 
@@ -375,7 +375,7 @@ namespace MellaRix.Settings.ViewModels.Update
 
         public bool ShowImmediateUpdateAction =>
             !IsVersionCheckTimeout &&
-            ((status.InstallMode != UpdateInstallMode.Unavailable &&
+            ((status.InstallMode != UpdateInstallMode.Unknown &&
                 (status.Phase == UpdateUiPhase.Available ||
                  (status.Phase == UpdateUiPhase.ReadyToInstall && (!IsReadyToInstallWaiting || status.FallbackManualInstallAllowed)) ||
                  (status.Phase == UpdateUiPhase.Installing && status.FallbackManualInstallAllowed) ||
@@ -393,7 +393,7 @@ namespace MellaRix.Settings.ViewModels.Update
 
         public bool ShowChangeLogCard =>
             HasConfiguredChangeLog &&
-            status.Phase != UpdateUiPhase.Unknown &&
+            status.Phase != UpdateUiPhase.Latest &&
             status.Phase != UpdateUiPhase.Checking &&
             (status.Phase != UpdateUiPhase.Installed || HasChangeLog);
 
@@ -677,7 +677,7 @@ namespace MellaRix.Settings.ViewModels.Update
             try
             {
                 // A newer version that this install mode cannot install does nothing.
-                if (status.InstallMode == UpdateInstallMode.Unavailable && HasNewerCandidate)
+                if (status.InstallMode == UpdateInstallMode.Unknown && HasNewerCandidate)
                 {
                     return;
                 }
@@ -723,7 +723,7 @@ namespace MellaRix.Settings.ViewModels.Update
                 manualFailureObserved = false;
                 // Only an accepted request sets the local phase to a manual Downloading at 0%, so
                 // the progress bar appears at once until the next applied snapshot.
-                if (client.RequestInstallUpdate(entrySource, reportButtonClick) == UpdateInstallRequestStatus.Accepted)
+                if (client.RequestInstallUpdate(entrySource, reportButtonClick) == UpdateCheckRequestStatus.Accepted)
                 {
                     status.Phase = UpdateUiPhase.Downloading;
                     status.Trigger = "manual";
@@ -747,7 +747,7 @@ namespace MellaRix.Settings.ViewModels.Update
             Interlocked.Increment(ref manualActionGeneration);
             try
             {
-                if (client.CommitManualUpdate(reportButtonClick) == UpdateInstallRequestStatus.Accepted)
+                if (client.CommitManualUpdate(reportButtonClick) == UpdateCheckRequestStatus.Accepted)
                 {
                     CompleteManualInstallCommit();
                 }
@@ -790,7 +790,7 @@ namespace MellaRix.Settings.ViewModels.Update
             return snapshot.Phase == UpdateUiPhase.Downloading ||
                 snapshot.Phase == UpdateUiPhase.Installing ||
                 snapshot.Phase == UpdateUiPhase.Installed ||
-                snapshot.Phase == UpdateUiPhase.Unknown ||
+                snapshot.Phase == UpdateUiPhase.Latest ||
                 snapshot.Phase == UpdateUiPhase.Failed ||
                 (snapshot.Phase == UpdateUiPhase.ReadyToInstall &&
                  snapshot.Trigger == "manual" &&

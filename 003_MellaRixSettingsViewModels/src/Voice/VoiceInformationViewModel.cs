@@ -1,10 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using MellaRix.Commands;
-using MellaRix.Core.Config;
-using MellaRix.Core.Logging;
-using MellaRix.Core.Settings;
-using MellaRix.Core.Voice.Audio;
-using MellaRix.Settings.Services.Account;
 using MellaRix.Settings.ViewModels.Account;
 using MellaRix.Settings.ViewModels.Base;
 using MellaRix.Settings.ViewModels.CommonPhrases;
@@ -12,7 +6,6 @@ using MellaRix.Settings.ViewModels.Ipc;
 using MellaRix.Settings.ViewModels.Shortcut;
 using MellaRix.Settings.ViewModels.SuperTransfer;
 using MellaRix.Settings.ViewModels.Track;
-using MellaRix.Versioning;
 
 namespace MellaRix.Settings.ViewModels.Voice
 {
