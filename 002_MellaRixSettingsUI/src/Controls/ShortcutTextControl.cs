@@ -15,6 +15,9 @@ public sealed class ShortcutChangedEventArgs : EventArgs
 
     public int KeyCode { get; }
 
+    /// <summary>Telemetry action kind; a recorded combo is always an edit.</summary>
+    public string ActionType { get; } = "edit";
+
     public ShortcutChangedEventArgs(int modifierFlags, int keyCode)
     {
         ModifierFlags = modifierFlags;

@@ -8,6 +8,7 @@
  * video once playback advances, falling back to the poster whenever the video cannot play.
  */
 using MellaRix.Settings.UI.Themes;
+using MellaRix.Settings.Updates;
 using System;
 using System.IO;
 using System.Threading.Tasks;

@@ -169,9 +169,9 @@ namespace MellaRix.Settings.UI.Views.Pages
                 return;
             }
 
-            // The prompt wording depends on whether the selection before the switch was Hold.
+            // The prompt wording depends on whether the selection before the switch was Off.
             bool promptMentionsTemporarySelection = viewModel.GlobalVoiceModeConfirmPrevious ==
-                GlobalVoiceSelection.Hold;
+                GlobalVoiceSelection.Off;
 
             // The three callbacks run in order for: keep temporary mode, stay continuous, and
             // revert. Each one also hides the overlay.
