@@ -22,6 +22,7 @@ namespace MellaRix.Settings.App
     {
         internal const string OpenTabArgument = "--open-tab";
         internal const string HighlightItemArgument = "--highlight-item";
+        internal const string EntrySourceArgument = "--entry-source";
         internal const string HighlightItemSmartText = "smart_text";
         internal const string HighlightItemGlobalVoice = "global_voice";
         private const string UpdateVersionUrlPrefix = "snssdk<APP_ID>://update_to_version_code=";
@@ -64,7 +65,7 @@ namespace MellaRix.Settings.App
                 case SettingsTab.SuperTransfer: return "super_transfer";
                 case SettingsTab.CommonPhrases: return "common_phrases";
                 case SettingsTab.Clipboard: return "clipboard";
-                case SettingsTab.Update: return "update_feedback";
+                case SettingsTab.UpdateFeedback: return "update_feedback";
                 default: return "voice";
             }
         }
@@ -80,7 +81,7 @@ namespace MellaRix.Settings.App
                 case SettingsTab.SuperTransfer: return "超级互传";
                 case SettingsTab.CommonPhrases: return "常用语";
                 case SettingsTab.Clipboard: return "剪贴板";
-                case SettingsTab.Update: return "更新和反馈";
+                case SettingsTab.UpdateFeedback: return "更新和反馈";
                 default: return "语音输入";
             }
         }
@@ -111,7 +112,7 @@ namespace MellaRix.Settings.App
                     StringComparison.OrdinalIgnoreCase) || String.Equals(token,
                     "--about", StringComparison.OrdinalIgnoreCase))
                 {
-                    tab = SettingsTab.Update;
+                    tab = SettingsTab.UpdateFeedback;
                     return true;
                 }
             }
@@ -152,6 +153,26 @@ namespace MellaRix.Settings.App
                 if (value != null)
                 {
                     return TryNormalizeHighlightItem(value, out item);
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The value after the first --entry-source, as Launch writes it. Without one, false and a
+        /// null source, which the shell treats as "popup".
+        /// </summary>
+        internal static bool TryParseEntrySource(string[] args,
+            out string entrySource)
+        {
+            entrySource = null;
+            for (int index = 0; args != null && index + 1 < args.Length; index++)
+            {
+                if (String.Equals(args[index], EntrySourceArgument,
+                    StringComparison.OrdinalIgnoreCase))
+                {
+                    entrySource = args[index + 1];
+                    return true;
                 }
             }
             return false;
@@ -225,7 +246,7 @@ namespace MellaRix.Settings.App
             {
                 return tab;
             }
-            return SettingsTab.Update;
+            return SettingsTab.UpdateFeedback;
         }
 
         /// <summary>
@@ -373,9 +394,9 @@ namespace MellaRix.Settings.App
             { "common_phrases", SettingsTab.CommonPhrases },
             { "common-phrases", SettingsTab.CommonPhrases },
             { "clipboard", SettingsTab.Clipboard },
-            { "update_feedback", SettingsTab.Update },
-            { "update-feedback", SettingsTab.Update },
-            { "about", SettingsTab.Update }
+            { "update_feedback", SettingsTab.UpdateFeedback },
+            { "update-feedback", SettingsTab.UpdateFeedback },
+            { "about", SettingsTab.UpdateFeedback }
         };
     }
 }

@@ -140,7 +140,7 @@ namespace MellaRix.Settings.App
             // again or dismiss it.
             try
             {
-                SettingsNavigation.Launch(SettingsTab.Set, "push");
+                SettingsNavigation.Launch(SettingsTab.SuperTransfer, "push");
                 BeginClose();
                 Close();
             }

@@ -87,14 +87,14 @@ namespace MellaRix.Settings.App
         }
 
         /// <summary>
-        /// The timer runs only while the window is visible and the Set tab is current. Every
+        /// The timer runs only while the window is visible and the SuperTransfer tab is current. Every
         /// visibility, tab, account or activation change re-checks this and also triggers an
         /// immediate refresh.
         /// </summary>
         private void RefreshTimer()
         {
             timer.Stop();
-            if (!owner.IsVisible || shell == null || shell.CurrentTab != SettingsTab.Set) return;
+            if (!owner.IsVisible || shell == null || shell.CurrentTab != SettingsTab.SuperTransfer) return;
             timer.Start();
             RefreshDevicesOnEntry();
         }
@@ -108,7 +108,7 @@ namespace MellaRix.Settings.App
                 await current.SuperTransfer.RefreshStateAsync();
                 // The shell or tab may change while the state refresh is awaited, so the devices
                 // are fetched only if the same page is still showing.
-                if (shell == current && owner.IsVisible && current.CurrentTab == SettingsTab.Set)
+                if (shell == current && owner.IsVisible && current.CurrentTab == SettingsTab.SuperTransfer)
                     await current.SuperTransfer.RefreshDevicesAsync();
             }
             catch (Exception)
@@ -166,7 +166,7 @@ namespace MellaRix.Settings.App
             try
             {
                 SettingsShellViewModel current = shell;
-                if (current == null || !owner.IsVisible || current.CurrentTab != SettingsTab.Set) return;
+                if (current == null || !owner.IsVisible || current.CurrentTab != SettingsTab.SuperTransfer) return;
                 await current.SuperTransfer.RefreshStateAsync();
                 // The device list is retried at most every 6 seconds, however often the event or
                 // the timer fires. For example, signals at 0 s and 3 s give one device fetch.

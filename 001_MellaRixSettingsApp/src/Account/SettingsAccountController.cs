@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using MellaRix.Settings.UI.Views.Account;
+using MellaRix.Settings.ViewModels.Account;
 using MellaRix.Settings.ViewModels.Ipc;
 using MellaRix.Settings.ViewModels.Shell;
 using MellaRix.Settings.App.Ipc;
@@ -249,7 +250,10 @@ namespace MellaRix.Settings.App.Account
             SettingsShellViewModel shell = owner.DataContext as SettingsShellViewModel;
             AccountSyncDialog dialog = new AccountSyncDialog(
                 owner,
-                new SettingsRpcClient(),
+                new DictionarySyncViewModel(
+                    new SettingsRpcClient(),
+                    error => SettingsLog.AccountFailure(SettingsLog.AccountStage.SyncPreference, error),
+                    shell?.SuperTransfer.TrackSink),
                 shell?.SuperTransfer,
                 () => shell?.ShowTab(SettingsTab.SuperTransfer, "account_head", false));
             // The sync dialog closes itself if the account logs out while it is open.

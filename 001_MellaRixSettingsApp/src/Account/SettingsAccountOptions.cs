@@ -22,9 +22,9 @@ namespace MellaRix.Settings.App.Account
         internal string DeviceId;
         internal Func<string> ReadDeviceId;
         internal Func<string> ReadUuidWithoutDid;
-        internal string AccountHost = "api-normal.cyraro.example";
-        internal string LoginUrl = "https://www.cyraro.example/flow-account/pc-sdk-login";
-        internal string ManagementUrl = "https://www.cyraro.example/flow-account/setting-flow-pc-sdk";
+        internal string AccountHost = "api-normal.cyraro.com";
+        internal string LoginUrl = "https://www.cyraro.com/flow-account/pc-sdk-login";
+        internal string ManagementUrl = "https://www.cyraro.com/flow-account/setting-flow-pc-sdk";
         internal string ProfileDirectory;
         internal string StaticCacheDirectory;
         internal AccountPagePolicy Policy = new AccountPagePolicy(null);

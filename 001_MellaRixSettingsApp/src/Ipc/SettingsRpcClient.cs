@@ -1173,7 +1173,7 @@ namespace MellaRix.Settings.App.Ipc
         }
 
         /// <summary>
-        /// Unknown or missing phases map to Idle.
+        /// Unknown or missing phases map to Latest, the idle phase.
         /// </summary>
         private static UpdateUiPhase ParseUpdatePhase(string phase)
         {
@@ -1194,7 +1194,7 @@ namespace MellaRix.Settings.App.Ipc
                 case "failed":
                     return UpdateUiPhase.Failed;
                 default:
-                    return UpdateUiPhase.Idle;
+                    return UpdateUiPhase.Latest;
             }
         }
 
@@ -1371,7 +1371,7 @@ namespace MellaRix.Settings.App.Ipc
         {
             using (var pipe = new NamedPipeClientStream(
                 Server,
-                PipeName,
+                boundedPipeName,
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous,
                 TokenImpersonationLevel.None))

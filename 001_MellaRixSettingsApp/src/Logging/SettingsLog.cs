@@ -185,6 +185,13 @@ namespace MellaRix.Settings.App.Logging
         private static void Write(string level, string message, Exception exception)
         {
             string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message ?? string.Empty}{(exception != null ? " | " + exception : string.Empty)}";
+            // Before Initialize there is no file yet, and a failed write never reaches the caller.
+            lock (SyncRoot)
+            {
+                if (logFilePath.Length == 0) return;
+                try { File.AppendAllText(logFilePath, line + Environment.NewLine); }
+                catch { }
+            }
         }
 
         private static string ResolveLogFilePath()
