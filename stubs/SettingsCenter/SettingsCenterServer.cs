@@ -102,6 +102,21 @@ namespace MellaRix.Settings.Stubs
             lock (sync)
             {
                 stopped = true;
+            }
+            // Closing a listening pipe does not wake a wait blocked in accept under Mono, so a
+            // last connection ends it; the loop then sees stopped and listens no more.
+            try
+            {
+                using (var wake = new NamedPipeClientStream(".", pipeName))
+                {
+                    wake.Connect(1000);
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is TimeoutException)
+            {
+            }
+            lock (sync)
+            {
                 waiting?.Dispose();
                 waiting = null;
             }
