@@ -933,7 +933,7 @@ namespace MellaRix.Settings.Stubs
                 operationReported = true;
             }
             var loggedIn = Flag(SuperTransfer, "loggedIn", false);
-            return new Dictionary<string, object>
+            var result = new Dictionary<string, object>
             {
                 { "loggedIn", loggedIn },
                 { "sessionId", loggedIn ? Text(SuperTransfer, "sessionId") : string.Empty },
@@ -944,6 +944,13 @@ namespace MellaRix.Settings.Stubs
                 { "errorCode", operationError },
                 { "devices", loggedIn ? List(SuperTransfer, "devices") : new List<object>() },
             };
+            // A dictionary cleanup of the account store, as the state file records it.
+            if (SuperTransfer.ContainsKey("cleanupId"))
+            {
+                result["cleanupId"] = Text(SuperTransfer, "cleanupId");
+                result["cleanupIsolated"] = Flag(SuperTransfer, "cleanupIsolated", false);
+            }
+            return result;
         }
 
         /// <summary>

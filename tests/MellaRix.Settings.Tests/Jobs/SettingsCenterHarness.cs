@@ -21,11 +21,15 @@ namespace MellaRix.Settings.Tests.Jobs
     {
         private readonly SettingsCenterServer server;
 
-        public SettingsCenter()
+        /// <param name="edit">Changes the default state before the settings center starts.</param>
+        public SettingsCenter(Action<Dictionary<string, object>> edit = null)
         {
             PipeName = "MellaRix\\settings-rpc-test-" + Guid.NewGuid().ToString("N");
             StatePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings-center.json"), StatePath);
+            var state = (Dictionary<string, object>)MiniJson.Parse(
+                File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings-center.json")));
+            edit?.Invoke(state);
+            File.WriteAllText(StatePath, MiniJson.Serialize(state));
             server = SettingsCenterServer.Start(PipeName, StatePath);
             Client = new SettingsRpcClient(PipeName);
         }
