@@ -367,6 +367,7 @@ namespace MellaRix.Settings.ViewModels.Shell
                     case SettingsTab.SuperTransfer: return "超级互传";
                     case SettingsTab.Mobile: return "手机版";
                     case SettingsTab.UpdateFeedback: return "更新和反馈";
+                    case SettingsTab.SmartText: return "智能整理";
                     default: return "语音输入";
                 }
             }

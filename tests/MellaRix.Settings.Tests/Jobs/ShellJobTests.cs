@@ -30,6 +30,9 @@ namespace MellaRix.Settings.Tests.Jobs
                     Assert.Equal(SettingsTab.Keyboard, shell.CurrentTab);
                     Assert.True(shell.SidebarItems.Single(item => item.Tab == SettingsTab.Keyboard).IsSelected);
                     Assert.Contains(center.Tracked, line => line.Contains("setting_page_show") && line.Contains("keyboard_input"));
+                    // Text organize has no sidebar item; --open-tab text_organize reaches it.
+                    shell.ShowTab(SettingsTab.SmartText, "menu_bar");
+                    Assert.Equal("智能整理", shell.CurrentPageTitle);
                     // A newer unread candidate in the settings center lights the update red dot.
                     var update = shell.SidebarItems.Single(item => item.Tab == SettingsTab.UpdateFeedback);
                     await UiThread.Until(() => update.HasAttention);
