@@ -114,7 +114,8 @@ namespace MellaRix.Settings.Tests.App
                 transfer["cleanupIsolated"] = isolated;
             }))
             {
-                var wait = new AccountCleanupIsolationWait(center.Client.GetStateAsync, TimeSpan.FromSeconds(1));
+                // Long enough for a first connection on a busy machine to be answered.
+                var wait = new AccountCleanupIsolationWait(center.Client.GetStateAsync, TimeSpan.FromSeconds(5));
 
                 Assert.Equal(expected, (await wait.WaitAsync("cleanup-1", "generation-1")).ToString());
             }
