@@ -32,16 +32,15 @@ namespace MellaRix.Settings.ViewModels.Clipboard
         public string DictionaryEpoch { get; }
     }
 
+    /// <summary>The page shows only how many were added; the skipped duplicates are not kept.</summary>
     public sealed class ClipboardAddResult
     {
         public ClipboardAddResult(int addedCount, int skippedCount)
         {
             AddedCount = addedCount;
-            SkippedCount = skippedCount;
         }
 
         public int AddedCount { get; }
-        public int SkippedCount { get; }
     }
 
     /// <summary>
