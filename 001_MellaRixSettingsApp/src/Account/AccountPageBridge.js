@@ -32,8 +32,10 @@
         if (message.success) {
             entry.resolve(message.result);
         } else {
-            var error = new Error((message.result && message.result.message) || 'Bridge request failed');
-            error.code = message.result && message.result.code;
+            // A refused frame origin answers under error, other failures under result.
+            var failure = message.error || message.result;
+            var error = new Error((failure && failure.message) || 'Bridge request failed');
+            error.code = failure && failure.code;
             entry.reject(error);
         }
         if (message.requestClose) post(message.id, '__closeAck');

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -24,7 +25,8 @@ namespace MellaRix.Settings.UI.Controls
     /// Records a shortcut. While focused it feeds key presses to a ShortcutCaptureSession, checks
     /// each committed combo with Validator (the local rules when none is set), keeps it in Value and
     /// raises ShortcutChanged. While recording, the settings center behind Client is asked to hold
-    /// back its own hotkeys for this window.
+    /// back its own hotkeys for this window. Value and HasError are set as current values, so a
+    /// page's one-way bindings (a saved shortcut and its conflict flag) stay in place.
     /// </summary>
     public sealed class ShortcutInputBox : Border
     {
@@ -44,7 +46,7 @@ namespace MellaRix.Settings.UI.Controls
 
         public static readonly DependencyProperty HasErrorProperty = DependencyProperty.Register(
             nameof(HasError), typeof(bool), typeof(ShortcutInputBox),
-            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnDisplayChanged));
 
         private readonly ShortcutCaptureSession session = new ShortcutCaptureSession();
         private readonly TextBlock display = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
@@ -130,8 +132,7 @@ namespace MellaRix.Settings.UI.Controls
             base.OnLostKeyboardFocus(e);
             session.Reset();
             StopRecording();
-            errorMessage = null;
-            HasError = false;
+            ClearError();
             Refresh();
         }
 
@@ -187,25 +188,42 @@ namespace MellaRix.Settings.UI.Controls
             if (result != null && !result.Ok)
             {
                 errorMessage = result.Message;
-                HasError = true;
+                SetCurrentValue(HasErrorProperty, true);
                 ValidationFailed?.Invoke(this, new ShortcutValidationFailedEventArgs(result.Reason));
                 return;
             }
-            errorMessage = null;
-            HasError = false;
-            Value = combo;
+            ClearError();
+            SetCurrentValue(ValueProperty, combo);
             ShortcutChanged?.Invoke(this, new ShortcutChangedEventArgs(combo.ToBindingModifierFlags(), combo.ToBindingKeyCode()));
         }
 
         private void OnImmediateError(object sender, string reason)
         {
             errorMessage = LocalShortcutValidator.MessageFor(reason);
-            HasError = true;
+            SetCurrentValue(HasErrorProperty, true);
             SessionError?.Invoke(this, new ShortcutSessionErrorEventArgs(reason, session.ImmediateErrorCombo));
+        }
+
+        /// <summary>
+        /// Drops this box's own error; a HasError bound one way reads its source again.
+        /// </summary>
+        private void ClearError()
+        {
+            errorMessage = null;
+            SetCurrentValue(HasErrorProperty, false);
+            BindingOperations.GetBindingExpressionBase(this, HasErrorProperty)?.UpdateTarget();
         }
 
         private void Refresh()
         {
+            if (HasError)
+            {
+                display.SetResourceReference(TextBlock.ForegroundProperty, "SettingsDangerBrush");
+            }
+            else
+            {
+                display.ClearValue(TextBlock.ForegroundProperty);
+            }
             string text;
             if (!string.IsNullOrEmpty(errorMessage))
             {

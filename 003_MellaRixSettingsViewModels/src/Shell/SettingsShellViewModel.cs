@@ -276,19 +276,30 @@ namespace MellaRix.Settings.ViewModels.Shell
         }
 
         /// <summary>
-        /// Reloads every page from a fresh snapshot; it runs on the watcher's thread, and failures
-        /// are reported and otherwise ignored.
+        /// Fetches a fresh snapshot on the watcher's thread, then reloads every page from it on the
+        /// UI thread, which owns the pages' bound collections and handlers; failures are reported
+        /// and otherwise ignored.
         /// </summary>
         private void OnExternalConfigChanged(object sender, EventArgs e)
         {
             try
             {
                 IDictionary<string, object> current = settingsClient.GetSnapshot();
-                Keyboard.LoadFrom(current);
-                Voice.LoadFrom(current);
-                Appearance.LoadFrom(current);
-                Update.LoadFrom(current);
-                CommonPhrases.Clipboard.LoadFrom(current);
+                PostToUi(() =>
+                {
+                    try
+                    {
+                        Keyboard.LoadFrom(current);
+                        Voice.LoadFrom(current);
+                        Appearance.LoadFrom(current);
+                        Update.LoadFrom(current);
+                        CommonPhrases.Clipboard.LoadFrom(current);
+                    }
+                    catch (Exception exception)
+                    {
+                        errorSink?.Invoke("reload after external config change failed", exception);
+                    }
+                });
             }
             catch (Exception exception)
             {

@@ -416,6 +416,25 @@ namespace MellaRix.Settings.ViewModels.Shortcut
             return flags;
         }
 
+        /// <summary>
+        /// The reverse of ToBindingModifierFlags and ToBindingKeyCode, to show a saved binding. Side
+        /// bits follow ShortcutModifier's order from 0x0100; a generic MOD_* bit with neither side
+        /// bit (a default such as MOD_ALT) shows as the left modifier.
+        /// </summary>
+        public static ShortcutComboModel FromBinding(int modifierFlags, int keyCode)
+        {
+            int[] generic = { ModControl, ModAlt, ModShift, ModWin };
+            var result = new List<ShortcutModifier>();
+            for (var i = 0; i < 8; i += 2)
+            {
+                int left = ExtLCtrl << i, right = ExtLCtrl << (i + 1);
+                if ((modifierFlags & left) != 0 || ((modifierFlags & (left | right)) == 0 && (modifierFlags & generic[i / 2]) != 0))
+                    result.Add((ShortcutModifier)i);
+                if ((modifierFlags & right) != 0) result.Add((ShortcutModifier)(i + 1));
+            }
+            return new ShortcutComboModel(keyCode != 0 ? new[] { keyCode } : null, result);
+        }
+
         public string ToDisplayText()
         {
             var parts = new List<string>();

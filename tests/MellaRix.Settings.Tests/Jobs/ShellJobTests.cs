@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using MellaRix.Settings.App.Ipc;
 using MellaRix.Settings.ViewModels.CommonPhrases;
@@ -37,6 +40,45 @@ namespace MellaRix.Settings.Tests.Jobs
                     var update = shell.SidebarItems.Single(item => item.Tab == SettingsTab.UpdateFeedback);
                     await UiThread.Until(() => update.HasAttention);
                     shell.Dispose();
+                });
+                Assert.Empty(center.Errors);
+            }
+        }
+
+        [Fact]
+        public void AChangeMadeElsewhereReachesTheOpenPageOnItsOwnThread()
+        {
+            string configPath = ConfigFileWatcher.GetConfigFilePath();
+            using (var center = new SettingsCenter())
+            {
+                UiThread.Run(async () =>
+                {
+                    var shell = center.Shell(SettingsTab.Clipboard);
+                    var clipboard = shell.CommonPhrases.Clipboard;
+                    Thread changedOn = null;
+                    clipboard.PropertyChanged += (sender, e) =>
+                    {
+                        if (e.PropertyName == "IsEnabled" && !clipboard.IsEnabled) changedOn = Thread.CurrentThread;
+                    };
+                    try
+                    {
+                        // A second client patches the setting; the settings center then rewrites
+                        // its config file, which the open shell watches.
+                        var other = new SettingsRpcClient(center.PipeName);
+                        other.ApplyPatch(new Dictionary<string, object>
+                        {
+                            ["clipboard"] = new Dictionary<string, object> { ["historyEnabled"] = false }
+                        });
+                        File.WriteAllText(configPath, MiniJson.Serialize(other.GetSnapshot()));
+
+                        await UiThread.Until(() => changedOn != null);
+                        Assert.Same(Thread.CurrentThread, changedOn);
+                    }
+                    finally
+                    {
+                        shell.Dispose();
+                        File.Delete(configPath);
+                    }
                 });
                 Assert.Empty(center.Errors);
             }

@@ -33,11 +33,13 @@ public partial class SettingsShellView
     }
 
     /// <summary>
-    /// Keyboard focus on a sidebar item selects it, the same as a click.
+    /// Keyboard focus on a sidebar item selects it, the same as a click. Focus that a mouse press
+    /// gives is left to the click's command, so one click selects once.
     /// </summary>
     private void OnSidebarButtonGotFocus(object sender, RoutedEventArgs e)
     {
-        if (e.OriginalSource is FrameworkElement fe &&
+        if (Mouse.LeftButton != MouseButtonState.Pressed &&
+            e.OriginalSource is FrameworkElement fe &&
             fe.DataContext is SidebarItemViewModel item &&
             item.SelectCommand != null && item.SelectCommand.CanExecute(null))
         {
