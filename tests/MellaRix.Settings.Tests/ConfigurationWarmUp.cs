@@ -1,0 +1,29 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Web.Script.Serialization;
+
+namespace MellaRix.Settings.Tests
+{
+    /// <summary>
+    /// Mono's configuration system is not safe to load from two threads at once: the first
+    /// JavaScriptSerializer that two parallel tests build (each settings-center stand-in has one) can
+    /// fail with "Item has already been added". Building one before any test runs keeps them apart.
+    /// </summary>
+    internal static class ConfigurationWarmUp
+    {
+        [ModuleInitializer]
+        internal static void Load()
+        {
+            new JavaScriptSerializer();
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>net48 lacks this attribute; the compiler needs only its name.</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
