@@ -183,7 +183,8 @@ namespace MellaRix.Settings.App.Account
                 AccountPageException account = ex as AccountPageException;
                 // Storage errors get a specific message, since another settings window holding the
                 // store is the expected cause.
-                if (persistent != null || account?.Code == "STORAGE_UNAVAILABLE" ||
+                if (persistent != null && persistent.Failed ||
+                    account?.Code == "STORAGE_UNAVAILABLE" ||
                     account?.Code == "STORAGE_CONFLICT")
                 {
                     State.Status = "账号存储暂不可用，请关闭其他设置窗口后重新打开";
