@@ -343,7 +343,7 @@ namespace MellaRix.Settings.App
             // This produces, for example, "--open-tab keyboard --entry-source menu_bar". The tab
             // token never contains spaces, so only the entry source needs quoting, and a null or
             // blank entry source becomes "menu_bar".
-            Process.Start(new ProcessStartInfo
+            using (Process.Start(new ProcessStartInfo
             {
                 FileName = target,
                 Arguments = OpenTabArgument + " " + ToToken(tab)
@@ -351,7 +351,7 @@ namespace MellaRix.Settings.App
                     + QuoteArgument(String.IsNullOrWhiteSpace(entrySource)
                         ? "menu_bar" : entrySource),
                 UseShellExecute = true
-            });
+            })) { }
         }
 
         // Keeps a value a single command-line argument.

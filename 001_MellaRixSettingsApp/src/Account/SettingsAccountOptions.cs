@@ -34,7 +34,7 @@ namespace MellaRix.Settings.App.Account
         internal string RuntimeDirectory;
         internal bool RequirePrivateRuntime;
         internal Action<string> UpdateTrackingUserId;
-        internal Func<string, bool> OpenBrowser = url => { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); return true; };
+        internal Func<string, bool> OpenBrowser = url => { using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { } return true; };
         internal Func<string, string> ProviderUrl;
 
         [DllImport("kernel32.dll", CharSet = CharSet.Ansi, ExactSpelling = true)]

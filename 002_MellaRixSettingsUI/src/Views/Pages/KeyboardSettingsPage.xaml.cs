@@ -165,12 +165,12 @@ namespace MellaRix.Settings.UI.Views.Pages
                 if (!isWin10OrLater)
                 {
                     var systemPath = Environment.SystemDirectory;
-                    Process.Start(new ProcessStartInfo
+                    using (Process.Start(new ProcessStartInfo
                     {
                         FileName = Path.Combine(systemPath, "control.exe"),
                         Arguments = "keyboard",
                         UseShellExecute = false
-                    });
+                    })) { }
                     return true;
                 }
             }
@@ -184,7 +184,7 @@ namespace MellaRix.Settings.UI.Views.Pages
             {
                 // UseShellExecute must be true here because ms-settings: is a protocol URI and not
                 // an executable.
-                Process.Start(new ProcessStartInfo { FileName = "ms-settings:keyboard", UseShellExecute = true });
+                using (Process.Start(new ProcessStartInfo { FileName = "ms-settings:keyboard", UseShellExecute = true })) { }
                 // True only means the launch did not throw, not that the page opened.
                 return true;
             }
@@ -202,12 +202,12 @@ namespace MellaRix.Settings.UI.Views.Pages
                 var systemPath = Environment.SystemDirectory;
                 const string guidedArgs = "shell32.dll,Control_RunDLL input.dll,,{C07337D3-DB2C-4D0B-9A93-B722A6C106E2}{HOTKEYS}";
                 const string legacyArgs = "shell32.dll,Control_RunDLL input.dll";
-                Process.Start(new ProcessStartInfo
+                using (Process.Start(new ProcessStartInfo
                 {
                     FileName = Path.Combine(systemPath, "rundll32.exe"),
                     Arguments = guided ? guidedArgs : legacyArgs,
                     UseShellExecute = false
-                });
+                })) { }
                 return true;
             }
             catch (Exception) { return false; }

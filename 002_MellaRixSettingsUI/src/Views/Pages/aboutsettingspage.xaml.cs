@@ -191,7 +191,7 @@ public partial class AboutSettingsPage
         // Failure to launch a browser is ignored.
         try
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { }
         }
         catch
         {
