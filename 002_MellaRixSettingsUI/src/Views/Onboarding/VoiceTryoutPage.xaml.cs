@@ -139,7 +139,8 @@ namespace MellaRix.Settings.UI.Views.Onboarding
                     Width = CaretWidth,
                     Height = CaretHeight,
                     CornerRadius = new WpfCornerRadius(0.75),
-                    IsHitTestVisible = false
+                    IsHitTestVisible = false,
+                    Visibility = Visibility.Collapsed
                 };
                 _caret.SetResourceReference(Border.BackgroundProperty, "SettingsAccentBrush");
                 AddVisualChild(_caret);
