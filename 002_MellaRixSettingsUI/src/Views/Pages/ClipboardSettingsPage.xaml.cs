@@ -76,7 +76,9 @@ namespace MellaRix.Settings.UI.Views.Pages
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (attached) AttachViewModel(e.NewValue as ClipboardSettingsViewModel);
+            if (!attached) return;
+            AttachViewModel(e.NewValue as ClipboardSettingsViewModel);
+            RefreshActivation();
         }
 
         private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) => RefreshActivation();
