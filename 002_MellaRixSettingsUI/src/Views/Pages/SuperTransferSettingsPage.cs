@@ -34,6 +34,7 @@ namespace MellaRix.Settings.UI.Views.Pages
             // Subscribed on Loaded and removed on Unloaded so the static ThemeManager event does
             // not keep an unloaded page alive; ApplyTheme runs again to catch changes made while
             // unloaded.
+            ThemeManager.ThemeChanged -= OnThemeChanged;
             ThemeManager.ThemeChanged += OnThemeChanged;
             ApplyTheme();
         }

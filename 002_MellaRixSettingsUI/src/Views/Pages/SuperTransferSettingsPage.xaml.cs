@@ -54,6 +54,7 @@ namespace MellaRix.Settings.UI.Views.Pages
         {
             // Reapplying here picks up a theme change made while the page was unloaded and
             // unsubscribed.
+            ThemeManager.ThemeChanged -= OnThemeChanged;
             ThemeManager.ThemeChanged += OnThemeChanged;
             ApplyTheme();
         }
