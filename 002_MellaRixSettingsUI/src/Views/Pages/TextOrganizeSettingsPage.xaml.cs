@@ -250,10 +250,11 @@ namespace MellaRix.Settings.UI.Views.Pages
                 popupBorder.Effect = openUpward ? PickerPopupShadowUp : PickerPopupShadowDown;
             }
 
-            // Upward at scale 1 with a 250 popup gives −288, above the target; downward starts 2
-            // scaled pixels below its bottom.
+            // Upward at scale 1 with a 250 popup gives −252, above the target; downward starts 2
+            // scaled pixels below its bottom. With the 4-unit margin on the button side, the card
+            // is 6 units from the button either way.
             var verticalOffset = openUpward
-                ? -popupSize.Height - 38 * scale
+                ? -popupSize.Height - 2 * scale
                 : targetSize.Height + 2 * scale;
 
             // PopupPrimaryAxis.None gives WPF no preferred axis along which to shift the popup if

@@ -106,7 +106,7 @@ namespace MellaRix.Settings.UI.Views.Pages
             // The offsets go with the border margins set above, so the visible card stays the same
             // distance from the button whichever way the popup opens.
             double popupTop = placeAbove
-                ? -popupSize.Height - 38 * scale
+                ? -popupSize.Height - 2 * scale
                 : targetSize.Height + 2 * scale;
             return new[]
             {
