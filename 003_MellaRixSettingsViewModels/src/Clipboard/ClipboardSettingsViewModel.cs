@@ -641,6 +641,7 @@ namespace MellaRix.Settings.ViewModels.Clipboard
                 SetDialogKind(ClipboardDialogKind.None);
                 ResetList();
                 isBatchMode = false;
+                SetPendingDelete(null);
                 ClearError();
                 return Task.FromResult(true);
             }

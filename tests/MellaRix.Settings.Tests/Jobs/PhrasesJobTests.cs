@@ -51,12 +51,15 @@ namespace MellaRix.Settings.Tests.Jobs
                     var shell = center.Shell(SettingsTab.Clipboard);
                     ClipboardSettingsViewModel clipboard = shell.CommonPhrases.Clipboard;
                     await clipboard.LoadInitialAsync();
+                    // A row delete still waits for its confirmation when history is turned off.
+                    Assert.True(clipboard.RequestDelete(clipboard.Items[0].Id));
 
                     Assert.False(await clipboard.SetEnabledAsync(false));
                     Assert.Equal(ClipboardDialogKind.CloseEnabled, clipboard.DialogKind);
                     Assert.True(await clipboard.ConfirmDialogAsync());
 
                     Assert.False(clipboard.IsEnabled);
+                    Assert.Null(clipboard.PendingDeleteId);
                     Assert.Equal(false, center.Section("clipboard")["historyEnabled"]);
                     shell.Dispose();
                 });
