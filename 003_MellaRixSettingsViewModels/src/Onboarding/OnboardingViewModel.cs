@@ -761,10 +761,14 @@ namespace MellaRix.Settings.ViewModels.Onboarding
                         client.SetVoiceTryoutActive(true);
                     }
                 }
+                catch (Exception ex)
+                {
+                    errorSink?.Invoke("settings.setVoiceTryoutActive failed", ex);
+                }
                 finally
                 {
                     // The flag is cleared in finally so a throwing send still allows later
-                    // reasserts; the exception itself stays on the unobserved task.
+                    // reasserts; the exception is passed to the error sink.
                     Volatile.Write(ref reassertInFlight, 0);
                 }
             });
