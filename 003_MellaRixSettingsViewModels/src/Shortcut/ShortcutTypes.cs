@@ -749,7 +749,7 @@ namespace MellaRix.Settings.ViewModels.Shortcut
             {
                 // A message-only window acts as a temporary owner for the test registration.
                 var hwnd = CreateWindowEx(0, "Static", string.Empty, 0, 0, 0, 0, 0, HWND_MESSAGE, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                if (hwnd == IntPtr.Zero) return false;
+                if (hwnd == IntPtr.Zero) return true;
                 // Interlocked gives each probe its own id even when calls overlap.
                 int id = System.Threading.Interlocked.Increment(ref _sNextProbeId);
                 try
