@@ -416,7 +416,7 @@ namespace MellaRix.Settings.ViewModels.SuperTransfer
 
                         // A session change ends polling; the new state is still applied so the
                         // list reflects the new session.
-                        bool sessionChanged = snapshot != null && observed.SessionId != snapshot.SessionId;
+                        bool sessionChanged = observed != null && snapshot != null && pendingOperationId.Length > 0 && observed.SessionId != snapshot.SessionId;
                         ApplyServerState(observed);
                         if (sessionChanged)
                         {
@@ -777,6 +777,7 @@ namespace MellaRix.Settings.ViewModels.SuperTransfer
         /// </summary>
         private async Task<SwitchOutcome> RunSwitchAsync(string sessionId, string deviceId, bool target)
         {
+            int account = generation;
             if (!await AcquireGateAsync(Stopwatch.StartNew()))
             {
                 return SwitchOutcome.Failed("operation_timeout");
@@ -805,7 +806,7 @@ namespace MellaRix.Settings.ViewModels.SuperTransfer
 
                 while (true)
                 {
-                    if (disposed)
+                    if (disposed || account != generation)
                     {
                         return SwitchOutcome.Cancelled();
                     }
@@ -823,6 +824,10 @@ namespace MellaRix.Settings.ViewModels.SuperTransfer
                     }
 
                     SuperTransferSnapshot observed = await stateTask;
+                    if (disposed || account != generation)
+                    {
+                        return SwitchOutcome.Cancelled();
+                    }
                     if (observed == null)
                     {
                         return SwitchOutcome.Failed("invalid_response");
@@ -946,6 +951,7 @@ namespace MellaRix.Settings.ViewModels.SuperTransfer
             OnPropertyChanged(nameof(ShowLoginPrompt));
             OnPropertyChanged(nameof(ShowSingleDeviceHint));
             OnPropertyChanged(nameof(ShowAddDeviceHint));
+            OnPropertyChanged(nameof(NeedsDeviceRefresh));
             OnPropertyChanged(nameof(CurrentDevice));
             OnPropertyChanged(nameof(CurrentDeviceEnabled));
             OnPropertyChanged(nameof(CanToggleCurrentDevice));
