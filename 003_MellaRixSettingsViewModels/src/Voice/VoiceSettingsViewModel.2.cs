@@ -863,7 +863,7 @@ namespace MellaRix.Settings.ViewModels.Voice
                 SpaceBetweenZhAndNum = ReadBool(voice, "enableSpaceBetweenZhAndNum", spaceBetweenZhAndNum);
                 SpaceAtNewline = ReadInt(voice, "spaceAtNewline", spaceAtNewline);
                 SmartTextEnabled = ReadBool(voice, "smartTextEnabled", smartTextEnabled);
-                smartTextRestartTipShown = ReadBool(voice, "smartTextRestartTipShown", false);
+                smartTextRestartTipShown = smartTextRestartTipShown || ReadBool(voice, "smartTextRestartTipShown", false);
                 selectedMicrophoneId = ReadString(voice, "selectedMicrophoneId", selectedMicrophoneId);
                 globalVoiceShortcutEnabled = ReadBool(voice, "enableGlobalVoiceShortcut", false);
                 globalVoiceMode = ReadString(voice, "globalVoiceMode", globalVoiceMode);
