@@ -86,6 +86,7 @@ namespace MellaRix.Settings.ViewModels.Voice
         /// confirmation. It is reset to Off once the confirmation is resolved.
         /// </summary>
         private GlobalVoiceSelection globalVoiceModeConfirmPrevious = GlobalVoiceSelection.Off;
+        private bool globalVoiceModeConfirmPending;
 
         /// <summary>
         /// Read from the store in LoadFrom and set locally before it is persisted. The restart tip
@@ -267,14 +268,19 @@ namespace MellaRix.Settings.ViewModels.Voice
                     selectedMicrophoneId = value.Id;
                     // On success SendPatch reloads the snapshot, which re-reads
                     // selectedMicrophoneId from the store.
-                    SendPatch("selectedMicrophoneId", value.Id);
-                    if (!string.Equals(previousDeviceId, value.Id, StringComparison.Ordinal))
+                    if (!SendPatch("selectedMicrophoneId", value.Id))
+                    {
+                        selectedMicrophoneId = previousDeviceId;
+                        SetProperty(ref selectedMicrophone, previous);
+                        value = previous;
+                    }
+                    else if (!string.Equals(previousDeviceId, value.Id, StringComparison.Ordinal))
                     {
                         SettingSwitchTracker.Report(trackAction, "voice_input", "microphone_device", string.Empty, previousDeviceId, value.Id);
                     }
                 }
-                // Completes the BeginSwitch above after the selection is stored, so the meter
-                // restarts on the new device id, or on an empty id when cleared.
+                // Completes the BeginSwitch above after the selection is stored or restored, so the
+                // meter restarts on the selected device id, or on an empty id when cleared.
                 if (switching) { micMeter.CommitSwitch(value?.Id ?? string.Empty); }
             }
         }
@@ -415,8 +421,13 @@ namespace MellaRix.Settings.ViewModels.Voice
                     OnPropertyChanged(nameof(PunctuationModeDisplayText));
                     // SendPatch returns immediately while suppressed. On success its reload sets
                     // PunctuationMode to the same value, which SetProperty ignores.
-                    SendPatch("punctuationPostProcessMode", value);
-                    if (!suppressPatch)
+                    if (!SendPatch("punctuationPostProcessMode", value))
+                    {
+                        suppressPatch = true;
+                        try { PunctuationMode = before; }
+                        finally { suppressPatch = false; }
+                    }
+                    else if (!suppressPatch)
                     {
                         SettingSwitchTracker.Report(trackAction, "voice_input", "punctuation_display", string.Empty, before, value);
                     }
@@ -462,8 +473,13 @@ namespace MellaRix.Settings.ViewModels.Voice
                     OnPropertyChanged(nameof(IsNoSpaceSelected));
                     OnPropertyChanged(nameof(IsWithSpaceSelected));
                     OnPropertyChanged(nameof(SpaceBetweenZhAndNumDisplayText));
-                    SendPatch("enableSpaceBetweenZhAndNum", value);
-                    if (!suppressPatch)
+                    if (!SendPatch("enableSpaceBetweenZhAndNum", value))
+                    {
+                        suppressPatch = true;
+                        try { SpaceBetweenZhAndNum = !value; }
+                        finally { suppressPatch = false; }
+                    }
+                    else if (!suppressPatch)
                     {
                         // The setter only runs past SetProperty on a real change, so the
                         // before-state is the negation of value. For example, turning spacing on
@@ -495,8 +511,8 @@ namespace MellaRix.Settings.ViewModels.Voice
             set
             {
                 var before = spaceAtNewline;
-                // Unlike PunctuationMode, this setter checks suppressPatch itself and rolls back
-                // when the write fails.
+                // Unlike PunctuationMode, this setter checks suppressPatch itself before writing,
+                // and it rolls back when the write fails.
                 if (!SetProperty(ref spaceAtNewline, value)) { return; }
                 OnPropertyChanged(nameof(IsSpaceAtNewlineBlankSelected));
                 OnPropertyChanged(nameof(IsSpaceAtNewlineNoBlankSelected));
@@ -627,15 +643,28 @@ namespace MellaRix.Settings.ViewModels.Voice
                 if (value == GlobalVoiceSelection.Temporary && before != GlobalVoiceSelection.Temporary)
                 {
                     globalVoiceModeConfirmPrevious = before;
+                    globalVoiceModeConfirmPending = true;
                     SetGlobalVoiceSelectionFields(value, notify: true);
                     GlobalVoiceModeConfirmRequested?.Invoke(this, EventArgs.Empty);
                     return;
                 }
 
-                // Every other transition, including leaving a pending Temporary, is saved
-                // immediately, with before used for rollback and tracking.
+                // Leaving a pending Temporary resolves it, and the remembered selection, which is
+                // the saved one, becomes the before-state.
+                if (before == GlobalVoiceSelection.Temporary && globalVoiceModeConfirmPending)
+                {
+                    before = globalVoiceModeConfirmPrevious;
+                    globalVoiceModeConfirmPending = false;
+                    globalVoiceModeConfirmPrevious = GlobalVoiceSelection.Off;
+                }
+
+                // Every other transition is saved immediately, with before used for rollback and
+                // tracking.
                 SetGlobalVoiceSelectionFields(value, notify: true);
-                ApplyGlobalVoiceSelectionPatch(value, before);
+                if (before != value)
+                {
+                    ApplyGlobalVoiceSelectionPatch(value, before);
+                }
             }
         }
 
@@ -699,6 +728,7 @@ namespace MellaRix.Settings.ViewModels.Voice
                 SetGlobalVoiceSelectionFields(GlobalVoiceSelection.Continuous, notify: true);
                 ApplyGlobalVoiceSelectionPatch(GlobalVoiceSelection.Continuous, GlobalVoiceSelection.Off);
                 globalVoiceModeConfirmPrevious = GlobalVoiceSelection.Off;
+                globalVoiceModeConfirmPending = false;
             }
             else
             {
@@ -721,6 +751,7 @@ namespace MellaRix.Settings.ViewModels.Voice
 
             // Cleared in every case so a later confirmation starts fresh.
             globalVoiceModeConfirmPrevious = GlobalVoiceSelection.Off;
+            globalVoiceModeConfirmPending = false;
         }
 
         public void RevertGlobalVoiceTemporarySelection()
@@ -743,6 +774,7 @@ namespace MellaRix.Settings.ViewModels.Voice
             }
 
             globalVoiceModeConfirmPrevious = GlobalVoiceSelection.Off;
+            globalVoiceModeConfirmPending = false;
         }
 
         /// <summary>
@@ -975,7 +1007,7 @@ namespace MellaRix.Settings.ViewModels.Voice
                 SpaceBetweenZhAndNum = ReadBool(v, "enableSpaceBetweenZhAndNum", spaceBetweenZhAndNum);
                 SpaceAtNewline = ReadInt(v, "spaceAtNewline", spaceAtNewline);
                 SmartTextEnabled = ReadBool(v, "smartTextEnabled", smartTextEnabled);
-                smartTextRestartTipShown = ReadBool(v, "smartTextRestartTipShown", false);
+                smartTextRestartTipShown = smartTextRestartTipShown || ReadBool(v, "smartTextRestartTipShown", false);
                 // Only the id is stored here. The selected item follows at the next
                 // RefreshMicrophones.
                 selectedMicrophoneId = ReadString(v, "selectedMicrophoneId", selectedMicrophoneId);

@@ -119,6 +119,11 @@ namespace MellaRix.Settings.Tests.Jobs
                     Assert.Equal(1, shell.Voice.SpaceAtNewline);
                     Assert.Equal(1L, center.Section("voice")["spaceAtNewline"]);
                     Assert.NotEmpty(center.Errors);
+
+                    shell.Voice.PunctuationMode = "no_punctuation";
+
+                    Assert.Equal("keep_all", shell.Voice.PunctuationMode);
+                    Assert.DoesNotContain(center.Tracked, line => line.Contains("no_punctuation"));
                     shell.Dispose();
                     return Task.CompletedTask;
                 });
