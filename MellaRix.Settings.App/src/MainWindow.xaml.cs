@@ -56,9 +56,9 @@ namespace MellaRix.Settings.App
         /// last event in a burst.
         /// </summary>
         private readonly DispatcherTimer deviceChangeDebounce;
-        private readonly SettingsAccountController accountWindows;
+        private readonly SettingsAccountController accountController;
 
-        internal SettingsAccountController AccountController { get { return accountWindows; } }
+        internal SettingsAccountController AccountController { get { return accountController; } }
 
         /// <summary>
         /// EnsureHandle creates the HWND without showing the window, which raises
@@ -68,7 +68,7 @@ namespace MellaRix.Settings.App
         internal Task WaitForAccountStartupAsync()
         {
             new WindowInteropHelper(this).EnsureHandle();
-            return accountWindows.WaitForStartupAsync();
+            return accountController.WaitForStartupAsync();
         }
 
         public MainWindow()
@@ -85,10 +85,10 @@ namespace MellaRix.Settings.App
             Action<string, string> accountEvents = null)
         {
             InitializeComponent();
-            accountWindows = new SettingsAccountController(this,
+            accountController = new SettingsAccountController(this,
                 accountOptions ?? (() => SettingsAccountOptions.LoadAsync(nativeRuntime)),
                 accountEvents ?? ((name, fields) => nativeRuntime.ReportEvent(name, fields)));
-            new SuperTransferSettingsController(this, accountWindows);
+            new SuperTransferSettingsController(this, accountController);
             if (SupportsAcrylicBackdrop)
             {
                 // The window stays a normal DWM-composed window rather than a WPF-layered one, so
@@ -270,8 +270,8 @@ namespace MellaRix.Settings.App
                 source.CompositionTarget.BackgroundColor = Colors.Transparent;
                 // Without acrylic, the alpha is dropped and the sidebar gets a solid brush
                 // instead; for example, dark #D9161616 becomes opaque #161616.
-                var rectModeColor = Color.FromRgb(color.R, color.G, color.B);
-                Application.Current.Resources["SettingsSidebarOverlayBrush"] = new SolidColorBrush(rectModeColor);
+                var opaqueColor = Color.FromRgb(color.R, color.G, color.B);
+                Application.Current.Resources["SettingsSidebarOverlayBrush"] = new SolidColorBrush(opaqueColor);
                 return;
             }
 

@@ -185,9 +185,9 @@ namespace MellaRix.Settings.App.Account
             // Cookies whose name is rejected by HeaderName, or whose value holds control
             // characters or ';', are skipped so the joined header stays well formed.
             if (!AccountPagePolicy.HeaderName(cookie.Name) || cookie.Value.Any(c => c < 32 || c == 127 || c == ';')) return false;
-            var domain = cookie.Domain.TrimStart('.'); var host = uri.Host == domain || (cookie.Domain.StartsWith(".", StringComparison.Ordinal) && uri.Host.EndsWith("." + domain, StringComparison.Ordinal)); var cookiePath = string.IsNullOrEmpty(cookie.Path) ? "/" : cookie.Path;
+            var domain = cookie.Domain.TrimStart('.'); var hostMatches = uri.Host == domain || (cookie.Domain.StartsWith(".", StringComparison.Ordinal) && uri.Host.EndsWith("." + domain, StringComparison.Ordinal)); var cookiePath = string.IsNullOrEmpty(cookie.Path) ? "/" : cookie.Path;
             // Path match on segment boundaries: "/a" matches "/a" and "/a/b" but not "/ab".
-            return host && uri.AbsolutePath.StartsWith(cookiePath, StringComparison.Ordinal) && (cookiePath.EndsWith("/", StringComparison.Ordinal) || uri.AbsolutePath.Length == cookiePath.Length || uri.AbsolutePath[cookiePath.Length] == '/');
+            return hostMatches && uri.AbsolutePath.StartsWith(cookiePath, StringComparison.Ordinal) && (cookiePath.EndsWith("/", StringComparison.Ordinal) || uri.AbsolutePath.Length == cookiePath.Length || uri.AbsolutePath[cookiePath.Length] == '/');
         }
     }
 }

@@ -168,8 +168,7 @@ namespace MellaRix.Settings.App.Account
             // Skipped while a user-started logout is pending, so that logout reports its own
             // result.
             if (!hadLogin || logoutPending) return;
-            string custom = "invalid";
-            Dictionary<string, object> fields = Fields(custom);
+            Dictionary<string, object> fields = Fields("invalid");
             fields["is_success"] = "true";
             fields["is_first_login"] = lifecycle == 2 ? 0 : 1;
             fields["is_delete_local_data"] = 0;

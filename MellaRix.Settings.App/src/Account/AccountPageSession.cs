@@ -443,8 +443,7 @@ namespace MellaRix.Settings.App.Account
                 if (!closing && !disposed) model.ReportPageFailure();
                 NavigationFinished?.Invoke(false);
             };
-            const CoreWebView2WebResourceContext all = CoreWebView2WebResourceContext.All;
-            Core.AddWebResourceRequestedFilter("*", all);
+            Core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
             Core.WebResourceRequested += (_, e) =>
             {
                 // Disallowed resources receive an empty 403 response instead of reaching the
@@ -507,9 +506,9 @@ namespace MellaRix.Settings.App.Account
                 string type; DateTime expires;
                 if (!AccountStaticAssetCache.TryResponse(url, e.Response.StatusCode, headers, out type, out expires)) return;
                 string rawLength; int length;
-                // A declared Content-Length is required, and 4194304 bytes (4 MiB) is the upper
+                // A declared Content-Length is required, and MaxAssetBytes (4 MiB) is the upper
                 // limit.
-                if (!headers.TryGetValue("Content-Length", out rawLength) || !int.TryParse(rawLength, out length) || length <= 0 || length > 4194304) return;
+                if (!headers.TryGetValue("Content-Length", out rawLength) || !int.TryParse(rawLength, out length) || length <= 0 || length > AccountStaticAssetCache.MaxAssetBytes) return;
                 // BeginCapture refuses a URL that is already being captured. capturing is set only
                 // after it succeeds, so EndCapture is always paired with a successful
                 // BeginCapture.
@@ -535,12 +534,12 @@ namespace MellaRix.Settings.App.Account
                     {
                         using (MemoryStream buffer = new MemoryStream())
                         {
-                            byte[] local = new byte[8192];
+                            byte[] chunk = new byte[8192];
                             int read;
-                            while ((read = stream.Read(local, 0, local.Length)) != 0)
+                            while ((read = stream.Read(chunk, 0, chunk.Length)) != 0)
                             {
-                                if (buffer.Length + read > 4194304L) return null;
-                                buffer.Write(local, 0, read);
+                                if (buffer.Length + read > AccountStaticAssetCache.MaxAssetBytes) return null;
+                                buffer.Write(chunk, 0, read);
                             }
                             return buffer.ToArray();
                         }

@@ -1455,10 +1455,10 @@ namespace MellaRix.Settings.App.Account
                             () => runtime.LogoutRemoteAccepted,
                             async () =>
                             {
-                                var upload = new MellaRix.Settings.App.Ipc.
+                                var settingsClient = new MellaRix.Settings.App.Ipc.
                                     SettingsRpcClient();
                                 var isolation = new AccountCleanupIsolationWait(
-                                    upload.GetStateAsync);
+                                    settingsClient.GetStateAsync);
                                 AccountCleanupIsolationResult observed =
                                     await isolation.WaitAsync(
                                         saved.CleanupId,

@@ -22,7 +22,7 @@ namespace MellaRix.Settings.App.Ipc
     internal sealed class SettingsRpcClient : ISettingsClient, IClipboardClient, ICommonPhraseClient, ISuperTransferClient, ICommonPhraseSyncClient
     {
         private static readonly Encoding Utf8NoBom = new UTF8Encoding(false);
-        private readonly string boundedPipeName;
+        private readonly string pipeName;
         private bool phraseSyncClosing;
         private bool phraseSyncRunning;
         private bool phraseSyncHide;
@@ -49,7 +49,7 @@ namespace MellaRix.Settings.App.Ipc
 
         internal SettingsRpcClient(string pipeName)
         {
-            boundedPipeName = pipeName;
+            this.pipeName = pipeName;
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace MellaRix.Settings.App.Ipc
 
             using (var pipe = new NamedPipeClientStream(
                 ".",
-                boundedPipeName,
+                pipeName,
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous,
                 TokenImpersonationLevel.None))
@@ -625,8 +625,8 @@ namespace MellaRix.Settings.App.Ipc
             {
                 if (!(raw is IDictionary<string, object> dict))
                     continue;
-                var content = dict.TryGetValue("content", out var cRaw) && cRaw is string cs ? cs : string.Empty;
-                var input = dict.TryGetValue("input", out var iRaw) && iRaw is string iCode ? iCode : string.Empty;
+                var content = dict.TryGetValue("content", out var contentRaw) && contentRaw is string contentText ? contentText : string.Empty;
+                var input = dict.TryGetValue("input", out var inputRaw) && inputRaw is string inputText ? inputText : string.Empty;
                 result.Add(new CommonPhraseData(content, input));
             }
             // Unlike ReadCount, a non-numeric totalCount here throws instead of falling back.
@@ -1371,7 +1371,7 @@ namespace MellaRix.Settings.App.Ipc
         {
             using (var pipe = new NamedPipeClientStream(
                 Server,
-                boundedPipeName,
+                pipeName,
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous,
                 TokenImpersonationLevel.None))
@@ -1486,7 +1486,7 @@ namespace MellaRix.Settings.App.Ipc
         {
             using (var pipe = new NamedPipeClientStream(
                 ".",
-                boundedPipeName,
+                pipeName,
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous,
                 TokenImpersonationLevel.None))
@@ -1548,9 +1548,9 @@ namespace MellaRix.Settings.App.Ipc
                             "operation_failed",
                             "invalid response frame length: " + responseLen);
                     }
-                    var body2 = new byte[responseLen];
-                    await ReadExactWithTimeoutAsync(pipe, body2, 0, responseLen).ConfigureAwait(false);
-                    return Utf8NoBom.GetString(body2);
+                    var responseBody = new byte[responseLen];
+                    await ReadExactWithTimeoutAsync(pipe, responseBody, 0, responseLen).ConfigureAwait(false);
+                    return Utf8NoBom.GetString(responseBody);
                 }
                 catch (IOException ex)
                 {
