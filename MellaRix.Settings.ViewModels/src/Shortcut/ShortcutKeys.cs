@@ -214,19 +214,18 @@ namespace MellaRix.Settings.ViewModels.Shortcut
                 return "Num " + (vk - 0x60);
             }
 
-            // These three literals equal VkMButton, VkXButton1 and VkXButton2, so mouse buttons
-            // that IsMouseButtonVk accepts get Chinese labels here.
-            if (vk == 0x04)
+            // Mouse buttons that IsMouseButtonVk accepts get Chinese labels here.
+            if (vk == VkMButton)
             {
                 return "鼠标中键";
             }
 
-            if (vk == 0x05)
+            if (vk == VkXButton1)
             {
                 return "鼠标侧键 1";
             }
 
-            if (vk == 0x06)
+            if (vk == VkXButton2)
             {
                 return "鼠标侧键 2";
             }

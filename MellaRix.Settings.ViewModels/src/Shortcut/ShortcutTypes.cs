@@ -403,14 +403,14 @@ namespace MellaRix.Settings.ViewModels.Shortcut
             {
                 switch (m)
                 {
-                    case ShortcutModifier.LCtrl: flags |= 0x0100 | 0x0002; break;
-                    case ShortcutModifier.RCtrl: flags |= 0x0200 | 0x0002; break;
-                    case ShortcutModifier.LAlt: flags |= 0x0400 | 0x0001; break;
-                    case ShortcutModifier.RAlt: flags |= 0x0800 | 0x0001; break;
-                    case ShortcutModifier.LShift: flags |= 0x1000 | 0x0004; break;
-                    case ShortcutModifier.RShift: flags |= 0x2000 | 0x0004; break;
-                    case ShortcutModifier.LWin: flags |= 0x4000 | 0x0008; break;
-                    case ShortcutModifier.RWin: flags |= 0x8000 | 0x0008; break;
+                    case ShortcutModifier.LCtrl: flags |= ExtLCtrl | ModControl; break;
+                    case ShortcutModifier.RCtrl: flags |= ExtRCtrl | ModControl; break;
+                    case ShortcutModifier.LAlt: flags |= ExtLAlt | ModAlt; break;
+                    case ShortcutModifier.RAlt: flags |= ExtRAlt | ModAlt; break;
+                    case ShortcutModifier.LShift: flags |= ExtLShift | ModShift; break;
+                    case ShortcutModifier.RShift: flags |= ExtRShift | ModShift; break;
+                    case ShortcutModifier.LWin: flags |= ExtLWin | ModWin; break;
+                    case ShortcutModifier.RWin: flags |= ExtRWin | ModWin; break;
                 }
             }
             return flags;
@@ -571,10 +571,9 @@ namespace MellaRix.Settings.ViewModels.Shortcut
         {
             // mods is compared in the extended form, side bits included, against the candidates
             // below.
-            int mm = mods;
             var k = (uint)vk;
             // Win+Space
-            if ((mm & MOD_WIN) != 0 && k == 0x20)
+            if ((mods & MOD_WIN) != 0 && k == 0x20)
                 return true;
 
             // Registry defaults when the value is missing or unreadable: 1 for Hotkey and 2 for
@@ -587,10 +586,10 @@ namespace MellaRix.Settings.ViewModels.Shortcut
                 {
                     if (key != null)
                     {
-                        var t = key.GetValue("Hotkey");
-                        var l = key.GetValue("Layout Hotkey");
-                        if (t != null) toggle = Convert.ToInt32(t);
-                        if (l != null) layout = Convert.ToInt32(l);
+                        var hotkeyValue = key.GetValue("Hotkey");
+                        var layoutHotkeyValue = key.GetValue("Layout Hotkey");
+                        if (hotkeyValue != null) toggle = Convert.ToInt32(hotkeyValue);
+                        if (layoutHotkeyValue != null) layout = Convert.ToInt32(layoutHotkeyValue);
                     }
                 }
             }
@@ -605,7 +604,7 @@ namespace MellaRix.Settings.ViewModels.Shortcut
 
             foreach (var c in candidates)
             {
-                if ((long)c.Item1 == mm && c.Item2 == k)
+                if (c.Item1 == mods && c.Item2 == k)
                     return true;
             }
             return false;
@@ -638,12 +637,12 @@ namespace MellaRix.Settings.ViewModels.Shortcut
                     key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Input Method\Hot Keys\00000010", false))
                 {
                     if (key == null) return;
-                    var km = key.GetValue("Key Modifiers") as byte[];
+                    var keyModifierBytes = key.GetValue("Key Modifiers") as byte[];
                     var vkBytes = key.GetValue("Virtual Key") as byte[];
-                    if (km == null || km.Length < 4 || vkBytes == null || vkBytes.Length < 4) return;
+                    if (keyModifierBytes == null || keyModifierBytes.Length < 4 || vkBytes == null || vkBytes.Length < 4) return;
 
                     // Both registry values are read as little-endian 32-bit integers.
-                    uint keyModifiers = (uint)(km[0] | (uint)km[1] << 8 | (uint)km[2] << 16 | (uint)km[3] << 24);
+                    uint keyModifiers = keyModifierBytes[0] | (uint)keyModifierBytes[1] << 8 | (uint)keyModifierBytes[2] << 16 | (uint)keyModifierBytes[3] << 24;
                     int vKey = vkBytes[0] | vkBytes[1] << 8 | vkBytes[2] << 16 | vkBytes[3] << 24;
 
                     uint mod = keyModifiers & 0xFF;
@@ -654,23 +653,23 @@ namespace MellaRix.Settings.ViewModels.Shortcut
                     // main key that is itself a modifier.
                     if (mod == 0 || vk == 0 || vk == 0xFF) return;
                     if ((mod & ~0x07u) != 0) return;
-                    if (vk == 0x10 || vk == 0x11 || vk == 0x12 || vk >= 0xA0 && vk <= 0xA5) return;
+                    if (vk == 0x10 || vk == 0x11 || vk == 0x12 || vk >= ShortcutKeys.VkLShift && vk <= ShortcutKeys.VkRAlt) return;
 
-                    bool controlMod = (mod & 0x02) != 0;
-                    bool altMod = (mod & 0x01) != 0;
-                    bool shiftMod = (mod & 0x04) != 0;
+                    bool controlMod = (mod & MOD_CONTROL) != 0;
+                    bool altMod = (mod & MOD_ALT) != 0;
+                    bool shiftMod = (mod & MOD_SHIFT) != 0;
                     // Flag 0x40 keeps only the right-hand variants and 0x80 only the left; any
                     // other value keeps both.
                     bool wantLeft = flags != 0x40;
                     bool wantRight = flags != 0x80;
 
                     var combos = new List<uint> { mod };
-                    AddSideVariants(combos, 0x0100u, 0x0200u, controlMod, wantLeft, wantRight);
-                    AddSideVariants(combos, 0x0400u, 0x0800u, altMod, wantLeft, wantRight);
-                    AddSideVariants(combos, 0x1000u, 0x2000u, shiftMod, wantLeft, wantRight);
+                    AddSideVariants(combos, EXT_LCONTROL, EXT_RCONTROL, controlMod, wantLeft, wantRight);
+                    AddSideVariants(combos, EXT_LALT, EXT_RALT, altMod, wantLeft, wantRight);
+                    AddSideVariants(combos, EXT_LSHIFT, EXT_RSHIFT, shiftMod, wantLeft, wantRight);
 
                     foreach (uint combo in combos)
-                        result.Add(Tuple.Create(mod | combo, (uint)vk));
+                        result.Add(Tuple.Create(mod | combo, vk));
                 }
             }
             catch
