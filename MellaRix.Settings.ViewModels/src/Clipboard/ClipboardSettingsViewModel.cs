@@ -389,9 +389,9 @@ namespace MellaRix.Settings.ViewModels.Clipboard
             if (settingsClient == null) throw new SettingsRpcException("unavailable", "Settings client is unavailable");
             Dictionary<string, object> section = new Dictionary<string, object>(StringComparer.Ordinal);
             section[HistoryEnabledField] = value;
-            Dictionary<string, object> snapshot = new Dictionary<string, object>(StringComparer.Ordinal);
-            snapshot[ClipboardSection] = section;
-            settingsClient.ApplyPatch(snapshot);
+            Dictionary<string, object> patch = new Dictionary<string, object>(StringComparer.Ordinal);
+            patch[ClipboardSection] = section;
+            settingsClient.ApplyPatch(patch);
         }
 
         public bool CopyItem(Guid id)

@@ -119,7 +119,7 @@ namespace MellaRix.Settings.ViewModels.Shell
                     (settingsClient as IClipboardClient) ?? UnavailableClipboardClient.Instance,
                     settingsClient,
                     clipboardWriter ?? NullClipboardWriter.Instance,
-                    50,
+                    Clipboard.ClipboardSettingsViewModel.DefaultPageSize,
                     phrasesTelemetry),
                 phrasesTelemetry);
             // Must run after CommonPhrases exists, because it sets the sub tab; a Clipboard start

@@ -494,11 +494,11 @@ namespace MellaRix.Settings.ViewModels.SuperTransfer
             Remaining(elapsed);
             Task<T> pending = request();
             outstandingRequest = pending;
-            using (CancellationTokenSource timer = new CancellationTokenSource())
+            using (CancellationTokenSource delayCancellation = new CancellationTokenSource())
             {
                 try
                 {
-                    Task completed = await Task.WhenAny(pending, Task.Delay(Remaining(elapsed), timer.Token));
+                    Task completed = await Task.WhenAny(pending, Task.Delay(Remaining(elapsed), delayCancellation.Token));
                     if (!ReferenceEquals(completed, pending))
                     {
                         throw new Ipc.SettingsRpcException("operation_timeout", "Super transfer operation timed out");
@@ -511,7 +511,7 @@ namespace MellaRix.Settings.ViewModels.SuperTransfer
                 finally
                 {
                     // Stops the delay task so it does not linger for the rest of the budget.
-                    timer.Cancel();
+                    delayCancellation.Cancel();
                     if (!pending.IsCompleted)
                     {
                         _ = pending.ContinueWith(

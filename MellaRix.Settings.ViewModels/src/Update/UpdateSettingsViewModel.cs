@@ -864,8 +864,7 @@ namespace MellaRix.Settings.ViewModels.Update
             {
                 // LoadFrom adopts whatever the service returns; it returns false only when a call
                 // throws, which makes the setter roll back.
-                var accepted = client.ApplyPatch(patch);
-                LoadFrom(accepted);
+                LoadFrom(client.ApplyPatch(patch));
                 return true;
             }
             catch (Exception ex)
@@ -888,8 +887,7 @@ namespace MellaRix.Settings.ViewModels.Update
             };
             try
             {
-                var accepted = client.ApplyPatch(patch);
-                LoadFrom(accepted);
+                LoadFrom(client.ApplyPatch(patch));
                 return true;
             }
             catch (Exception ex)

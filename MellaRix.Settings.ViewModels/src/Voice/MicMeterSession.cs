@@ -181,8 +181,7 @@ namespace MellaRix.Settings.ViewModels.Voice
                     DisposeMicLevelTimer(timerState);
                     return;
                 }
-                var amp = result.Amplitude;
-                target.Amplitude = amp;
+                target.Amplitude = result.Amplitude;
             }
             catch (SettingsRpcException ex) when (ex.Code == "unknown_method")
             {

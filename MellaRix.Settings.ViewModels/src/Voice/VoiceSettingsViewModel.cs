@@ -1185,10 +1185,10 @@ namespace MellaRix.Settings.ViewModels.Voice
                 ?? listResult.Devices.FirstOrDefault();
             var postRefreshSelectedId = selectedDevice?.Id;
             // Ids are compared, not items, because every item is recreated below.
-            var listChanged = !string.Equals(previousSelectedId, postRefreshSelectedId, StringComparison.Ordinal);
+            var selectionChanged = !string.Equals(previousSelectedId, postRefreshSelectedId, StringComparison.Ordinal);
             // The meter switch is bracketed only when the picker is open, the chosen id differs,
             // and the meter has not reported itself unsupported.
-            var switching = isMicrophonePickerOpen && listChanged && !micMeter.Unsupported;
+            var switching = isMicrophonePickerOpen && selectionChanged && !micMeter.Unsupported;
             if (switching)
             {
                 micMeter.BeginSwitch();
@@ -1216,7 +1216,7 @@ namespace MellaRix.Settings.ViewModels.Voice
                 SelectedMicrophone = sel;
                 // When the same device stays selected, the new item inherits the old level instead
                 // of the zero the setter assigned.
-                if (!listChanged && sel != null)
+                if (!selectionChanged && sel != null)
                 {
                     sel.Amplitude = previousAmplitude;
                 }
@@ -1605,23 +1605,23 @@ namespace MellaRix.Settings.ViewModels.Voice
 
         private bool IsManualTextShortcutConflicted()
         {
-            var otherMods = manualTextShortcutModifier;
-            var otherVk = manualTextShortcutKey;
+            var manualMods = manualTextShortcutModifier;
+            var manualVk = manualTextShortcutKey;
             // An unbound manual shortcut never conflicts.
-            if (otherMods == 0 && otherVk == 0) return false;
+            if (manualMods == 0 && manualVk == 0) return false;
 
             if (keyboardVm != null)
             {
                 foreach (var s in keyboardVm.GetEnabledImeShortcuts())
                 {
-                    if (ShortcutConflictDetector.SamePhysicalShortcut(s.Item1, s.Item2, otherMods, otherVk))
+                    if (ShortcutConflictDetector.SamePhysicalShortcut(s.Item1, s.Item2, manualMods, manualVk))
                         return true;
                 }
             }
 
-            if (ShortcutConflictDetector.SamePhysicalShortcut(voiceShortcutModifier, voiceShortcutKey, otherMods, otherVk))
+            if (ShortcutConflictDetector.SamePhysicalShortcut(voiceShortcutModifier, voiceShortcutKey, manualMods, manualVk))
                 return true;
-            if (ShortcutConflictDetector.SamePhysicalShortcut(voiceLongPressShortcutModifier, voiceLongPressShortcutKey, otherMods, otherVk))
+            if (ShortcutConflictDetector.SamePhysicalShortcut(voiceLongPressShortcutModifier, voiceLongPressShortcutKey, manualMods, manualVk))
                 return true;
 
             return false;
