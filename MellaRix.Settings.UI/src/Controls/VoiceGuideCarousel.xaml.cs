@@ -844,10 +844,10 @@ namespace MellaRix.Settings.UI.Controls
 
             if (!_ready[_current])
             {
-                var loadingTimer = _readyTimers[_current];
+                var readyTimer = _readyTimers[_current];
                 // A running ready timer means warmup is under way, and restarting it would reset
                 // its position.
-                if (IsPlaybackAllowed() && (loadingTimer == null || !loadingTimer.IsEnabled))
+                if (IsPlaybackAllowed() && (readyTimer == null || !readyTimer.IsEnabled))
                     WarmupVideo(_current, _resumePosition);
                 return;
             }

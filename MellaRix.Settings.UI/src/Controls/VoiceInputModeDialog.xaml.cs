@@ -42,7 +42,7 @@ namespace MellaRix.Settings.UI.Controls
         /// The local flags hide a dismissed hint at once, without waiting for the background store
         /// write or the next read.
         /// </summary>
-        private bool locallyAcknowledged, locallyImmersiveAcknowledged, hintLoaded;
+        private bool locallyRealtimeAcknowledged, locallyImmersiveAcknowledged, hintLoaded;
         /// <summary>
         /// Every read, Done and Unloaded bump this value. A read whose captured value no longer
         /// matches is discarded, so only the newest read can change the hint.
@@ -80,7 +80,7 @@ namespace MellaRix.Settings.UI.Controls
                 // Attach runs here rather than in the constructor because Window.GetWindow needs
                 // the control to be in a window.
                 previewVideo.Attach();
-                (ImmersiveCard.IsChecked.GetValueOrDefault() ? ImmersiveCard : (UIElement)RealtimeCard).Focus();
+                (ImmersiveCard.IsChecked.GetValueOrDefault() ? ImmersiveCard : RealtimeCard).Focus();
                 await RefreshRebootHint();
             };
             Unloaded += (sender, e) =>
@@ -101,13 +101,13 @@ namespace MellaRix.Settings.UI.Controls
             if (!IsLoaded || generation != readGeneration) return;
             reboot = state;
             hintLoaded = true;
-            UpdateRealtimeHint();
+            UpdateRebootHints();
         }
 
-        private void UpdateRealtimeHint()
+        private void UpdateRebootHints()
         {
             // A hint counts as acknowledged if either the stored state or this session says so.
-            bool realtime = reboot.RealtimeAcknowledged || locallyAcknowledged;
+            bool realtime = reboot.RealtimeAcknowledged || locallyRealtimeAcknowledged;
             bool immersive = reboot.ImmersiveAcknowledged || locallyImmersiveAcknowledged;
             // Example: status Unknown, real-time checked and nothing acknowledged gives a visible
             // real-time hint; the hint hides once the status reads Rebooted.
@@ -138,7 +138,7 @@ namespace MellaRix.Settings.UI.Controls
         /// </summary>
         private async void Mode_Checked(object sender, RoutedEventArgs e)
         {
-            UpdateRealtimeHint();
+            UpdateRebootHints();
             if (IsLoaded && !completing) await RefreshRebootHint();
         }
 
@@ -147,13 +147,13 @@ namespace MellaRix.Settings.UI.Controls
             trackTip?.Invoke(@"get");
             // The hint hides first; the acknowledgement is then written to the store off the UI
             // thread.
-            locallyAcknowledged = true; UpdateRealtimeHint(); await Task.Run(() => InstallRebootHintStore.AcknowledgeRealtime());
+            locallyRealtimeAcknowledged = true; UpdateRebootHints(); await Task.Run(() => InstallRebootHintStore.AcknowledgeRealtime());
         }
 
         private async void AcknowledgeImmersive_Click(object sender, RoutedEventArgs e)
         {
             trackTip?.Invoke(@"get");
-            locallyImmersiveAcknowledged = true; UpdateRealtimeHint(); await Task.Run(() => InstallRebootHintStore.AcknowledgeImmersive());
+            locallyImmersiveAcknowledged = true; UpdateRebootHints(); await Task.Run(() => InstallRebootHintStore.AcknowledgeImmersive());
         }
 
         private async void CompleteButton_Click(object sender, RoutedEventArgs e)

@@ -14,7 +14,7 @@ namespace MellaRix.Settings.UI.Themes
         private const string PersonalizeKey = @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
         private static ThemePreference preference = ThemePreference.System;
         private static ResourceDictionary applied;
-        private static bool followingSystem;
+        private static bool subscribedToSystemChanges;
 
         /// <summary>
         /// Raised on the UI thread after the new dictionary is merged.
@@ -42,9 +42,9 @@ namespace MellaRix.Settings.UI.Themes
         public static void SetPreference(ThemePreference value)
         {
             preference = value;
-            if (!followingSystem)
+            if (!subscribedToSystemChanges)
             {
-                followingSystem = true;
+                subscribedToSystemChanges = true;
                 SystemEvents.UserPreferenceChanged += OnUserPreferenceChanged;
             }
             Apply();

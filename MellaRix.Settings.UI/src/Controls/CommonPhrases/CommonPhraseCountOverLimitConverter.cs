@@ -8,9 +8,9 @@ namespace MellaRix.Settings.UI.Controls.CommonPhrases
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // The limit defaults to 5000 and is otherwise parsed with the invariant culture; the
-            // result is true only for an int strictly above the limit.
-            var limit = parameter == null ? 5000 : System.Convert.ToInt32(parameter, CultureInfo.InvariantCulture);
+            // The limit defaults to MaxContentLength (5000) and is otherwise parsed with the
+            // invariant culture; the result is true only for an int strictly above the limit.
+            var limit = parameter == null ? MellaRix.Settings.ViewModels.CommonPhrases.CommonPhraseTextRules.MaxContentLength : System.Convert.ToInt32(parameter, CultureInfo.InvariantCulture);
             return value is int && ((int) value) > limit;
         }
 

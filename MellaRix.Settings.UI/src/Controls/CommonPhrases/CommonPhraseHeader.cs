@@ -101,9 +101,9 @@ namespace MellaRix.Settings.UI.Controls.CommonPhrases
         {
             // The selected candidate takes the wide 232 slot for its longer text and the flash
             // mark at x 221; the others use 84.
-            const double stride = 232;
+            const double wideStride = 232;
             const double narrowStride = 84;
-            double itemStride = selected ? stride : narrowStride;
+            double itemStride = selected ? wideStride : narrowStride;
             // Candidates flagged bottomPadding have their number and word drawn half a unit
             // higher.
             double verticalShift = bottomPadding ? 0.5 : 0;

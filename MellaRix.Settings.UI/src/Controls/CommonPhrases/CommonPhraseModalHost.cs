@@ -195,55 +195,55 @@ namespace MellaRix.Settings.UI.Controls.CommonPhrases
                 {
                     return;
                 }
-                AdornerLayer found = AdornerLayer.GetAdornerLayer(content);
-                if (found == null)
+                AdornerLayer foundLayer = AdornerLayer.GetAdornerLayer(content);
+                if (foundLayer == null)
                 {
                     return;
                 }
 
-                FrameworkElement[] found_overlays = new FrameworkElement[OverlayNames.Length];
+                FrameworkElement[] foundOverlays = new FrameworkElement[OverlayNames.Length];
                 for (int index = 0; index < OverlayNames.Length; index++)
                 {
-                    found_overlays[index] = page.FindName(OverlayNames[index]) as FrameworkElement;
+                    foundOverlays[index] = page.FindName(OverlayNames[index]) as FrameworkElement;
                 }
-                Panel found_parent = found_overlays[0]?.Parent as Panel;
-                if (found_parent == null)
+                Panel foundParent = foundOverlays[0]?.Parent as Panel;
+                if (foundParent == null)
                 {
                     return;
                 }
-                foreach (FrameworkElement overlay in found_overlays)
+                foreach (FrameworkElement overlay in foundOverlays)
                 {
-                    if (overlay == null || !ReferenceEquals(overlay.Parent, found_parent) ||
+                    if (overlay == null || !ReferenceEquals(overlay.Parent, foundParent) ||
                         !page.IsAncestorOf(overlay))
                     {
                         return;
                     }
                 }
 
-                originalParent = found_parent;
-                overlays = found_overlays;
+                originalParent = foundParent;
+                overlays = foundOverlays;
                 // Original child indices are recorded so Restore can put the overlays back at the
                 // same z-order positions.
-                overlayIndices = new int[found_overlays.Length];
-                for (int index = 0; index < found_overlays.Length; index++)
+                overlayIndices = new int[foundOverlays.Length];
+                for (int index = 0; index < foundOverlays.Length; index++)
                 {
-                    overlayIndices[index] = found_parent.Children.IndexOf(found_overlays[index]);
+                    overlayIndices[index] = foundParent.Children.IndexOf(foundOverlays[index]);
                 }
-                layer = found;
+                layer = foundLayer;
                 adorner = new ModalAdorner(content, page) { Visibility = Visibility.Collapsed };
                 // If moving the overlays fails part way, Restore puts back what was moved before
                 // the exception is rethrown.
                 try
                 {
-                    foreach (FrameworkElement overlay in found_overlays)
+                    foreach (FrameworkElement overlay in foundOverlays)
                     {
-                        found_parent.Children.Remove(overlay);
+                        foundParent.Children.Remove(overlay);
                     }
-                    foreach (FrameworkElement overlay in found_overlays)
+                    foreach (FrameworkElement overlay in foundOverlays)
                     {
                         adorner.Surface.Children.Add(overlay);
                     }
-                    found.Add(adorner);
+                    foundLayer.Add(adorner);
                 }
                 catch
                 {

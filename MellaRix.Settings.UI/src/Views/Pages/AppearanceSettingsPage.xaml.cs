@@ -32,7 +32,7 @@ namespace MellaRix.Settings.UI.Views.Pages
         private double _lastPreviewValue = 1;
         private bool _sliderInitialized;
         private string _dpiSuffix;
-        private double _dpi;
+        private double _dpiScale;
         private bool _fontLevelCommitPending;
 
         public AppearanceSettingsPage()
@@ -198,14 +198,14 @@ namespace MellaRix.Settings.UI.Views.Pages
             if (source == null || source.Width <= 0 || source.Height <= 0)
                 return source;
 
-            double dpi = _dpi > 0 ? _dpi : 1.0;
-            int pixelWidth = Math.Max(1, (int)Math.Ceiling(source.Width * dpi));
-            int pixelHeight = Math.Max(1, (int)Math.Ceiling(source.Height * dpi));
+            double dpiScale = _dpiScale > 0 ? _dpiScale : 1.0;
+            int pixelWidth = Math.Max(1, (int)Math.Ceiling(source.Width * dpiScale));
+            int pixelHeight = Math.Max(1, (int)Math.Ceiling(source.Height * dpiScale));
             var rasterized = new RenderTargetBitmap(
                 pixelWidth,
                 pixelHeight,
-                96.0 * dpi,
-                96.0 * dpi,
+                96.0 * dpiScale,
+                96.0 * dpiScale,
                 PixelFormats.Pbgra32);
             var visual = new DrawingVisual();
             using (var context = visual.RenderOpen())
@@ -235,13 +235,13 @@ namespace MellaRix.Settings.UI.Views.Pages
 
         private void DetectDpi()
         {
-            _dpi = 1.0;
+            _dpiScale = 1.0;
             var source = PresentationSource.FromVisual(this);
             if (source != null && source.CompositionTarget != null)
             {
-                _dpi = source.CompositionTarget.TransformToDevice.M11;
+                _dpiScale = source.CompositionTarget.TransformToDevice.M11;
             }
-            _dpiSuffix = _dpi > 1.0 ? "@2x" : "";
+            _dpiSuffix = _dpiScale > 1.0 ? "@2x" : "";
         }
 
         private BitmapImage LoadThemeAwareDpiImage(string baseName)
@@ -475,7 +475,7 @@ namespace MellaRix.Settings.UI.Views.Pages
             // The cast truncates, and the result is clamped to 1..7 so it always indexes the seven
             // cached drawings and layers.
             int level = (int)value;
-            level = Math.Max(1, Math.Min(7, level));
+            level = Math.Max(AppearanceSettingsViewModel.MinFontLevel, Math.Min(AppearanceSettingsViewModel.MaxFontLevel, level));
 
             ImageSource drawing = _previewDrawings[level - 1];
             if (drawing == null)

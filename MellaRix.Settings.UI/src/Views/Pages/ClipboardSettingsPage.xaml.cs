@@ -315,7 +315,7 @@ namespace MellaRix.Settings.UI.Views.Pages
         {
             CheckBox checkBox = sender as CheckBox;
             // Select-all is applied only from an enabled box. The binding is refreshed either way.
-            if (sender is CheckBox && ((CheckBox)sender).IsEnabled) viewModel?.SelectAll();
+            if (checkBox != null && checkBox.IsEnabled) viewModel?.SelectAll();
             checkBox?.GetBindingExpression(ToggleButton.IsCheckedProperty)?.UpdateTarget();
         }
 

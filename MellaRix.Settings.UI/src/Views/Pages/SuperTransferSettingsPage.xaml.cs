@@ -143,7 +143,7 @@ namespace MellaRix.Settings.UI.Views.Pages
             {
                 // Captured before the await so that, if DataContext is swapped while the shadow is
                 // prepared, the stale dialog is not shown.
-                var token = DataContext;
+                var dataContextAtStart = DataContext;
                 var sink = (DataContext as SuperTransferSettingsViewModel)?.TrackSink;
                 var dialog = new SuperTransferGuideDialog(notice, sink);
                 var source = PresentationSource.FromVisual(this);
@@ -153,7 +153,7 @@ namespace MellaRix.Settings.UI.Views.Pages
                 await dialog.PrepareShadowAsync(scale);
                 // The page may have been hidden or rebound during the await; the dialog is then
                 // discarded.
-                if (IsVisible && ReferenceEquals(DataContext, token))
+                if (IsVisible && ReferenceEquals(DataContext, dataContextAtStart))
                 {
                     ModalOverlayService.ShowWithBackdropResource(dialog, "bg-mask-brush");
                 }

@@ -156,14 +156,14 @@ namespace MellaRix.Settings.UI.Views.Pages
         /// <summary>
         /// Holds the colour from 0 to 3 s, then fades linearly to transparent at 3.3 s.
         /// </summary>
-        private static ColorAnimationUsingKeyFrames CreateHighlightAnimation(Color highlight)
+        private static ColorAnimationUsingKeyFrames CreateHighlightAnimation(Color color)
         {
             return new ColorAnimationUsingKeyFrames
             {
                 KeyFrames =
                 {
-                    new LinearColorKeyFrame(highlight, KeyTime.FromTimeSpan(TimeSpan.Zero)),
-                    new LinearColorKeyFrame(highlight, KeyTime.FromTimeSpan(HighlightHold)),
+                    new LinearColorKeyFrame(color, KeyTime.FromTimeSpan(TimeSpan.Zero)),
+                    new LinearColorKeyFrame(color, KeyTime.FromTimeSpan(HighlightHold)),
                     new LinearColorKeyFrame(Colors.Transparent, KeyTime.FromTimeSpan(HighlightHold + HighlightTransition))
                 }
             };

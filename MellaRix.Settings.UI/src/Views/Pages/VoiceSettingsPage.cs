@@ -251,14 +251,14 @@ namespace MellaRix.Settings.UI.Views.Pages
             var highlightColor = TryFindResource("SettingsSmartTextHighlightColor") is Color highlight
                 ? highlight
                 : Color.FromArgb(0x80, 0xCA, 0xE4, 0xFF);
-            var theme = TryFindResource("SettingsAccentColor") is Color accent
+            var accentColor = TryFindResource("SettingsAccentColor") is Color accent
                 ? accent
                 : Color.FromRgb(79, 132, 255);
             PlayHighlightAnimation(
                 SmartTextHighlightWash,
                 SmartTextHighlightRim,
                 highlightColor,
-                theme);
+                accentColor);
         }
 
         /// <summary>
@@ -366,17 +366,17 @@ namespace MellaRix.Settings.UI.Views.Pages
         /// Holds the colour for HighlightHold (3 s), then fades to transparent over
         /// HighlightTransition (0.3 s), so the total is 3.3 s.
         /// </summary>
-        private static ColorAnimationUsingKeyFrames CreateHighlightAnimation(Color highlight)
+        private static ColorAnimationUsingKeyFrames CreateHighlightAnimation(Color color)
         {
             return new ColorAnimationUsingKeyFrames
             {
                 KeyFrames =
                 {
                     new LinearColorKeyFrame(
-                        highlight,
+                        color,
                         KeyTime.FromTimeSpan(TimeSpan.Zero)),
                     new LinearColorKeyFrame(
-                        highlight,
+                        color,
                         KeyTime.FromTimeSpan(HighlightHold)),
                     new LinearColorKeyFrame(
                         Colors.Transparent,
