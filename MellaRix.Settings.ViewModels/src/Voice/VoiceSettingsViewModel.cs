@@ -511,8 +511,8 @@ namespace MellaRix.Settings.ViewModels.Voice
             set
             {
                 var before = spaceAtNewline;
-                // Unlike PunctuationMode, this setter checks suppressPatch itself before writing,
-                // and it rolls back when the write fails.
+                // Unlike PunctuationMode, this setter checks suppressPatch itself before writing;
+                // like it, it rolls back when the write fails.
                 if (!SetProperty(ref spaceAtNewline, value)) { return; }
                 OnPropertyChanged(nameof(IsSpaceAtNewlineBlankSelected));
                 OnPropertyChanged(nameof(IsSpaceAtNewlineNoBlankSelected));
