@@ -29,7 +29,7 @@ namespace MellaRix.Settings.UI.Controls.CommonPhrases
                 return DependencyProperty.UnsetValue;
             }
 
-            return Compose(selectedForeground, Over(pageBackground, selectedBackground.Color));
+            return Compose(selectedForeground, Over(selectedBackground, pageBackground.Color));
         }
 
         internal static SolidColorBrush Compose(SolidColorBrush foreground, Color background)
