@@ -1,6 +1,13 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
+using Xunit;
+
+// Mono 6.8 races when test classes load and compile the same assemblies on parallel threads: a
+// run can fail every test with "Method has zero rva" or crash the test host. The tests run one
+// at a time; this also keeps the one test that writes the per-user config file apart from the
+// shells of other tests, which read it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MellaRix.Settings.Tests
 {
