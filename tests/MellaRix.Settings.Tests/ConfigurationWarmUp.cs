@@ -13,8 +13,8 @@ namespace MellaRix.Settings.Tests
 {
     /// <summary>
     /// Mono's configuration system is not safe to load from two threads at once: the first
-    /// JavaScriptSerializer that two parallel tests build (each settings-center stand-in has one) can
-    /// fail with "Item has already been added". Building one before any test runs keeps them apart.
+    /// JavaScriptSerializer that two threads build (each settings-center stand-in has one) can fail
+    /// with "Item has already been added". Building one before any test runs keeps them apart.
     /// </summary>
     internal static class ConfigurationWarmUp
     {
